@@ -147,13 +147,14 @@ namespace MSIAfterburnerRemoteServer
 
             try
             {
-                // If the listener constructor or Thread.Start throws, ClearLog is skipped, so
-                // older log lines stay behind the new error entry. The form keeps running without
-                // a listener.
+                // If the listener constructor throws, ClearLog is skipped, so older log lines stay
+                // behind the new error entry. The log is begun before the thread starts, so that
+                // the listener's first lines are not lost. The form keeps running without a
+                // listener.
                 this.marsListener = new MARSListener(this);
                 this.listenerThread = new Thread(new ThreadStart(marsListener.StartListening));
-                this.listenerThread.Start();
                 MARSLogger.ClearLog();
+                this.listenerThread.Start();
             }
             catch (Exception ex)
             {
