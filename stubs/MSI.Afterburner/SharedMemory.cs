@@ -16,6 +16,8 @@ namespace MSI.Afterburner
 {
     internal static class SharedMemory
     {
+        private static readonly Dictionary<Type, XmlSerializer> serializers = new Dictionary<Type, XmlSerializer>();
+
         /// <summary>
         /// Returns the path of a memory's file, or throws SharedMemoryNotFound when it is not there.
         /// </summary>
@@ -37,11 +39,20 @@ namespace MSI.Afterburner
         }
 
         /// <summary>
-        /// Reads one element of a memory as an object of type T.
+        /// Reads one element of a memory as an object of type T. A serializer made with another
+        /// root is not cached by the framework, so it is kept here for the next read.
         /// </summary>
         internal static T Read<T>(XmlNode node)
         {
-            XmlSerializer serializer = new XmlSerializer(typeof(T), new XmlRootAttribute(node.Name));
+            XmlSerializer serializer;
+            lock (serializers)
+            {
+                if (!serializers.TryGetValue(typeof(T), out serializer))
+                {
+                    serializer = new XmlSerializer(typeof(T), new XmlRootAttribute(node.Name));
+                    serializers.Add(typeof(T), serializer);
+                }
+            }
             return (T)serializer.Deserialize(new XmlNodeReader(node));
         }
 
