@@ -24,11 +24,12 @@ namespace MSI.Afterburner
         private static string PathOf(string fileName)
         {
             string folder = Environment.GetEnvironmentVariable("MSIAB_SHARED_MEMORY");
-            if (String.IsNullOrEmpty(folder) || !File.Exists(Path.Combine(folder, fileName)))
+            string path = String.IsNullOrEmpty(folder) ? null : Path.Combine(folder, fileName);
+            if (path == null || !File.Exists(path))
             {
                 throw new SharedMemoryNotFound();
             }
-            return Path.Combine(folder, fileName);
+            return path;
         }
 
         internal static XmlDocument Open(string fileName)
