@@ -35,6 +35,7 @@ namespace MSIAfterburnerRemoteServer
         private volatile bool shouldListen = true; //Loop stops when set to false.  Can be set to false on errors or user choice.
         private MSIAfterburnerRemoteServer systray; //Reference to the Systray form.
         private HttpListener server; //Instance of the HttpListener.  Listens for requests.
+        private Thread listeningThread; //The thread that runs the request loop.  Restart waits for it to end.
         private int port;
 
         /// <summary>
@@ -113,6 +114,7 @@ namespace MSIAfterburnerRemoteServer
                 return;
             }
 
+            listeningThread = Thread.CurrentThread;
             while (shouldListen)
             {
                 try
@@ -192,6 +194,10 @@ namespace MSIAfterburnerRemoteServer
             {
                 server.Stop();
                 server = null;
+            }
+            if (listeningThread != null && listeningThread != Thread.CurrentThread)
+            {
+                listeningThread.Join();
             }
             shouldListen = true;
             StartListening();
@@ -276,7 +282,6 @@ namespace MSIAfterburnerRemoteServer
             }
             catch (Exception ex)
             {
-                shouldListen = false;
                 MARSLogger.LogError(ex);
             }
         }
@@ -1056,7 +1061,12 @@ namespace MSIAfterburnerRemoteServer
             RegistryKey localMachine = Registry.LocalMachine;
             RegistryKey msiab = localMachine.OpenSubKey("SOFTWARE\\MSI\\Afterburner");
             if (msiab != null)
-                return msiab.GetValue("InstallPath").ToString();
+            {
+                using (msiab)
+                {
+                    return msiab.GetValue("InstallPath").ToString();
+                }
+            }
             else
             {
                 if (IntPtr.Size == 8 || !String.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432")))

@@ -302,7 +302,7 @@ namespace MSIAfterburnerRemoteServer
                     String port = marsListener.Port.ToString();
                     // The loopback URL is always listed first.
                     String addresses = "Server listening for requests on: \n" + "http://127.0.0.1:" + port + "/";
-                    if (Settings.Default.IPAddress == "*")
+                    if (marsListener.GetPrefixes().StartsWith("http://*:"))
                     {
                         // Only adapters that are up are checked, and from them only DNS-eligible
                         // IPv4 unicast addresses. For example, one such address on port 8080 gives

@@ -91,6 +91,18 @@ namespace MSIAfterburnerRemoteServer.Tests
             this.Restart();
             Assert.Contains("Firewall exception for port number " + this.server.Port + " already exists", this.server.Log);
             Assert.Equal(200, this.Send("/mahmheader").Status);
+
+            // The listener's own Restart, while its thread waits for a request, runs the new loop on
+            // the calling thread once the old one has ended.
+            MARSListener listener = (MARSListener)typeof(MSIAfterburnerRemoteServer).GetField("marsListener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.server.Form);
+            System.Threading.Thread old = (System.Threading.Thread)typeof(MSIAfterburnerRemoteServer).GetField("listenerThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.server.Form);
+            System.Threading.Thread thread = new System.Threading.Thread(listener.Restart);
+            thread.IsBackground = true;
+            thread.Start();
+            old.Join();
+            this.server.WaitUntilServing(this.server.Port);
+            Assert.Equal(200, this.Send("/mahmheader").Status);
+            Assert.Equal(200, this.Send("/mahmheader").Status);
         }
 
         [Fact]
@@ -99,6 +111,7 @@ namespace MSIAfterburnerRemoteServer.Tests
             foreach (string address in new string[] { "*", "127.0.0.1" })
             {
                 this.Type("toolStripTextBoxAddress", address);
+                this.Restart();
                 typeof(NotifyIcon).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this.server.Form.notifyIcon, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
             }
             Assert.DoesNotContain("System tray left click", this.server.Log);
