@@ -876,8 +876,8 @@ namespace MSIAfterburnerRemoteServer
 
         private String formatResponse(String responseString)
         {
-            responseString = responseString.Substring(responseString.IndexOf(Convert.ToChar(60)));
-            return responseString.Substring(0, responseString.LastIndexOf(Convert.ToChar(62)) + 1);
+            responseString = responseString.Substring(responseString.IndexOf('<'));
+            return responseString.Substring(0, responseString.LastIndexOf('>') + 1);
         }
 
         private void setResponseStatus(HttpListenerResponse response, HttpStatusCode statusCode, String description)
