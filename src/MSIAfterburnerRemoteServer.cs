@@ -210,7 +210,7 @@ namespace MSIAfterburnerRemoteServer
                 // and the running listener is not changed here.
                 if (this.toolStripTextBoxAddress.Text != "*")
                 {
-                    IPAddress ipAddress = IPAddress.Parse(this.toolStripTextBoxAddress.Text);
+                    IPAddress.Parse(this.toolStripTextBoxAddress.Text);
                 }
                 Settings.Default.IPAddress = this.toolStripTextBoxAddress.Text;
                 Settings.Default.Save();
